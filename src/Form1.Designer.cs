@@ -48,7 +48,7 @@ namespace BridaRen
             this.label1.Name = "label1";
             this.label1.Size = new System.Drawing.Size(107, 13);
             this.label1.TabIndex = 0;
-            this.label1.Text = "Taille du poids en cm";
+            this.label1.Text = "Taille du patient en cm";
             // 
             // numHeightPatient
             // 

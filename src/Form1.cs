@@ -74,7 +74,7 @@ namespace BridaRen
                 {
                     MessageBox.Show("L'application a bien été configurée et est prête à être utilisée.\r\n\r\n"
                     + "Le fichier d'entrée est " + folderAppData + "/Inbox/Imed.xml\r\n\r\nLe fichier de sortie sera dans " + folderAppData
-                    + "/Inbox/AAAA-MM-JJ_HH-MM-SS.xml", "Application prête à être utilisée", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    + "/Outbox/AAAA-MM-JJ_HH-MM-SS.xml", "Application prête à être utilisée", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     Close();
                 } 
                 else
@@ -222,7 +222,7 @@ namespace BridaRen
                             Close();
                         }
                     } else {
-                        MessageBox.Show("Impossible de trouver le fichier Imed.xml dans " + folderAppData + "/Inboxl", "Fichier introuvable", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        MessageBox.Show("Impossible de trouver le fichier Imed.xml dans " + folderAppData + "/Inbox", "Fichier introuvable", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         Close();
                     }
 
@@ -346,7 +346,7 @@ namespace BridaRen
                     //parcours des resultats de WSP
                     foreach (string resWsp in resultsToShow.Split(new String[] { "\n" }, StringSplitOptions.None)) {  // on split a chaque saut de ligne
                         // Measurement rows have five tab-separated fields: code, unit, value,
-                        // reference and one field that is not read. The interpretation row has
+                        // lower reference and upper reference. The interpretation row has
                         // two: the INTERPRETATION key and its text. Rows with any other count are
                         // ignored. Trim also removes a trailing "\r" when the file uses CRLF line
                         // ends.
@@ -377,7 +377,7 @@ namespace BridaRen
                                     itemContent.SetAttribute("DataType","NM");
                                     itemContent.SetAttribute("Units", splittedResult[1].Trim());
                                     itemContent.SetAttribute("Minref", splittedResult[3].Trim());
-                                    itemContent.SetAttribute("Maxref", splittedResult[3].Trim());
+                                    itemContent.SetAttribute("Maxref", splittedResult[4].Trim());
                                     itemContent.InnerText = splittedResult[2].Trim();
                                     addItemNodeToOutput(wspCodeLoinc[i,1], itemContent);
                                 }
