@@ -284,6 +284,7 @@ namespace BridaRen
                     System.Xml.XmlElement idNode = doc.CreateElement("ID");
                     idNode.SetAttribute("Country","IT");
                     idNode.SetAttribute("IDSystem","MIR");
+                    idNode.InnerText = imedInfosPatient.idPatient.ToString();
                     externalPatientMessage.AppendChild(idNode);
 
                     System.Xml.XmlElement fName = doc.CreateElement("Name");
@@ -414,6 +415,8 @@ namespace BridaRen
             }//fin du try
             catch(Exception e){
                 Console.WriteLine(e.Message);
+                MessageBox.Show("Impossible de lire le fichier Results.wsp", "Erreur de lecture", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                Close();
             }
         }
 
@@ -533,6 +536,7 @@ namespace BridaRen
             // Process.Exited is raised on a worker thread, not the UI thread, so reading the
             // results and touching the form are marshalled back with BeginInvoke.
             this.BeginInvoke(new InvokeDelegate(readResultsWspFile));   
+            ((System.Diagnostics.Process)sender).Dispose();
         }
 
         private void readResultsWspFile()

@@ -103,6 +103,7 @@ namespace BridaRen.Tests
             StringAssert.IsMatch(@"/\d{4}-\d\d-\d\d_\d\d-\d\d-\d\d\.xml$", outputs[0]);
             XmlDocument output = new XmlDocument();
             output.Load(outputs[0]);
+            Assert.AreEqual("4711", output.SelectSingleNode("/Message/Patient/ID").InnerText);
             Assert.AreEqual("Hélène", output.SelectSingleNode("/Message/Patient/Name/FirstName").InnerText);
             Assert.AreEqual("Dupré", output.SelectSingleNode("/Message/Patient/Name/LastName").InnerText);
             Assert.AreEqual("1961-04-23", output.SelectSingleNode("/Message/Patient/DateOfBirth").InnerText);
