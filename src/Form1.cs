@@ -87,9 +87,7 @@ namespace BridaRen
                         {
                             using (StreamReader sr = new StreamReader(folderAppData + "/Inbox/imed.xml", Encoding.Default))
                             {
-                                String line = "";
-
-                                line = sr.ReadToEnd();
+                                String line = sr.ReadToEnd();
 
                                 if (line != null)
                                 {
@@ -275,7 +273,6 @@ namespace BridaRen
                 using (StreamReader sr = new StreamReader(dir + "Results.wsp", Encoding.Default))
                 {
 
-                    string line = "";
                     string resultsToShow = sr.ReadToEnd();
 
                     // Write first part of externalPatientMessage
@@ -385,7 +382,6 @@ namespace BridaRen
                             }
 
                         }
-                        resultsToShow += line + "\n";
                     }
 
                     if (resultsToShow!= null) {
@@ -729,11 +725,9 @@ namespace BridaRen
         /// </summary>
         /// <returns></returns>
         private Boolean winspiroIsAvailable() {
-            RegistryKey regKey = null;
-            
             // The native registry view is tried first, then the 32-bit view under Wow6432Node. The
             // first Path value found wins.
-            regKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WSP\\VERS");
+            RegistryKey regKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WSP\\VERS");
 
             if (regKey != null)
             {
@@ -768,10 +762,8 @@ namespace BridaRen
         /// <returns></returns>
         private Boolean spiroConnectIsAvailable()
         {
-            RegistryKey regKey = null;
-            
             // Same lookup order as for WinspiroPRO: native registry view first, then Wow6432Node.
-            regKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\SPIROCONNECT\\VERS");
+            RegistryKey regKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\SPIROCONNECT\\VERS");
             
             if (regKey != null)
             {
@@ -784,9 +776,7 @@ namespace BridaRen
                 }
             }
 
-            RegistryKey regKey2 = null;
-            
-            regKey2 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\SPIROCONNECT\\VERS");
+            RegistryKey regKey2 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Wow6432Node\\SPIROCONNECT\\VERS");
             
             if (regKey2 != null)
             {
