@@ -476,19 +476,19 @@ namespace BridaRen
                 // example "C:\\Spiro\\winspiroPRO.exe" gives "C:\\Spiro\\". Replace is
                 // case-sensitive, so this only works with the exact casing configFileIsAvailable
                 // writes.
-                string dirTos = pathAppToStart.Replace("winspiroPRO.exe", "");
-                dirTos = dirTos.Replace("spiroCONNECT.exe","");
+                string dirAppToStart = pathAppToStart.Replace("winspiroPRO.exe", "");
+                dirAppToStart = dirAppToStart.Replace("spiroCONNECT.exe","");
 
                 try
                 {
                     // FileMode.CreateNew throws if the file already exists, so any Patient.SRV
                     // left by an earlier run has to be deleted first.
-                    if (System.IO.File.Exists(dirTos + "Patient.SRV"))
-                        System.IO.File.Delete(dirTos + "Patient.SRV");
+                    if (System.IO.File.Exists(dirAppToStart + "Patient.SRV"))
+                        System.IO.File.Delete(dirAppToStart + "Patient.SRV");
 
                     // ISO-8859-1 is used for the patient file, so accented letters in names are
                     // written as single bytes.
-                    using (StreamWriter outfile = new StreamWriter(File.Open(dirTos + "Patient.SRV", FileMode.CreateNew), Encoding.GetEncoding("iso-8859-1")))
+                    using (StreamWriter outfile = new StreamWriter(File.Open(dirAppToStart + "Patient.SRV", FileMode.CreateNew), Encoding.GetEncoding("iso-8859-1")))
                     {
                         outfile.WriteLine(infosToWritePatientFile);
                     }
@@ -553,13 +553,13 @@ namespace BridaRen
                     return;
                 }
             } else {
-                String dirTos = pathAppToStart.Replace("winspiroPRO.exe", "");
-                dirTos = dirTos.Replace("spiroCONNECT.exe", "");
+                String dirAppToStart = pathAppToStart.Replace("winspiroPRO.exe", "");
+                dirAppToStart = dirAppToStart.Replace("spiroCONNECT.exe", "");
                 // If the spirometer exits without leaving Results.wsp, the form just closes and no
                 // output is written.
-                if (System.IO.File.Exists(dirTos + "Results.wsp"))
+                if (System.IO.File.Exists(dirAppToStart + "Results.wsp"))
                 {
-                    readResultsFile(dirTos);
+                    readResultsFile(dirAppToStart);
                     hasFoundFile = true;
                 }
             }
